@@ -66,7 +66,7 @@ internal partial class Module1 {
 	unsafe internal static char* gstrtok(char* s1, char* s2, char** ptr)
 	{
 		char* result = wcstok(s1,s2);
-		*((int*)ptr) = (int)result;
+		*ptr = result;
 		return result;
 	}
 
@@ -370,9 +370,7 @@ internal partial class Module1 {
 				case ReqCode._CreateEnumerator_: map->ResultHandle = _EnumeratorCreate(map->netObjectHandle);                 map->Request = ReqCode.ONENUMERATORCREATE;  ReleaseSemaphore(map->ClientDone, 1, 0); break;
 				case ReqCode._GetEnumerator_   : map->Result = _EnumeratorGetAll(sdyalog,map->netObjectHandle,&(map->thePocket));  map->Request = ReqCode.ONENUMERATOR;  ReleaseSemaphore(map->ClientDone, 1, 0); break;
 				case ReqCode._CreateBaseObject_: map->Result = _CallBaseConstructor(sdyalog,map->netObjectHandle,map->FieldHandle,&(map->PocketHandle)) ; map->Request = ReqCode.ONBASECREATE; ReleaseSemaphore(map->ClientDone, 1, 0);break;
-				// This case sets ONTHSTACK but does not release ClientDone, unlike the cases
-				// around it.
-				case ReqCode._GetNthStackSection_: map->thePocket = _GetNthStackSection(sdyalog,map->nthStack) ; map->Request = ReqCode.ONTHSTACK; break;
+				case ReqCode._GetNthStackSection_: map->thePocket = _GetNthStackSection(sdyalog,map->nthStack) ; map->Request = ReqCode.ONTHSTACK; ReleaseSemaphore(map->ClientDone, 1, 0); break;
 				case ReqCode._ToString_Object_: map->Result = __ToString(sdyalog,map->netObjectHandle,map->nthStack,&(map->thePocket));map->Request = ReqCode.ONTOSTRING; ReleaseSemaphore(map->ClientDone,1,0); break;
 				case ReqCode._SetField_: map->Result = _SetField(sdyalog,map->netObjectHandle,map->FieldHandle, &(map->PocketHandle),map); map->Request = ReqCode.ONSETFIELD;ReleaseSemaphore(map->ClientDone, 1, 0); break;
 				case ReqCode._SetProperty_: map->Result = _SetProperty(sdyalog,map->netObjectHandle,map->FieldHandle,&(map->PocketHandle),map,map->PropertyFlag); map->Request = ReqCode.ONSETPROP;ReleaseSemaphore(map->ClientDone, 1, 0); break;
@@ -476,7 +474,7 @@ internal partial class Module1 {
 				// The sorted indices overwrite the handle slots, so the caller gets back a
 				// permutation of positions, not handles. For example, three refs that order as
 				// 2,0,1 leave 2,0,1 in handles.
-				Marshal.Copy(myIndices,0,(IntPtr) handles,(int)len);
+				for ( index=0; index<len; index++ ) handles[index] = (void*)myIndices[index];
 			} else 
 			{
 				// With a single element the only permutation is index 0, and zero is written to
