@@ -1,5 +1,6 @@
 using System;
 using System.Web.Services;
+using Bridge;
 
 namespace APLServices
 {
