@@ -63,9 +63,10 @@ namespace Telsalin
 		{
 			try
 			{
-				map->thePocket.Handle = Save(Execute(map, function, instance, args));
+				void* result = Save(Execute(map, function, instance, args));
+				map->thePocket.Handle = result;
 				Post(map, ReqCode._Return_);
-				Take(map->thePocket.Handle);
+				Take(result);
 			}
 			catch (Exception e)
 			{
