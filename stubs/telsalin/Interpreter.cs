@@ -80,25 +80,27 @@ namespace Telsalin
 			if ("APLServices.Example.Add" == function) return ((object[])args).Sum(a => Convert.ToDecimal(a));
 			if ("Tutorial.index.Render" == function)
 			{
-				string html = "<div style=\"background-color:" + Get(instance, "bgcolor") + "\">";
-				foreach (string property in IndexProperties) html += "<p>" + property + ": " + Get(instance, property) + "</p>";
+				Func<string, string> shown = p => WebUtility.HtmlEncode(Value(instance, p) as string);
+				string html = "<div style=\"background-color:" + shown("bgcolor") + "\">";
+				foreach (string p in IndexProperties) html += "<p>" + p + ": " + shown(p) + "</p>";
 				Write(map, args, html + "</div>");
 				return null;
 			}
-			string name = function.Substring(function.LastIndexOf('.') + 1);
-			if (function.StartsWith("Tutorial.index.") && IndexProperties.Contains(name.Substring(Math.Min(4, name.Length))))
-				lock (Values)
-				{
-					string key = instance + name.Substring(3);
-					if (name.StartsWith("get_")) return Values.TryGetValue(key, out object value) ? value : null;
-					if (name.StartsWith("set_")) { Values[key] = args; return null; }
-				}
+			string name = function.Substring(function.LastIndexOf('.') + 1), property = name.Substring(Math.Min(4, name.Length));
+			if (function.StartsWith("Tutorial.index.") && IndexProperties.Contains(property))
+			{
+				if (name.StartsWith("get_")) return Value(instance, property);
+				if (name.StartsWith("set_")) { lock (Values) Values[Key(instance, property)] = args; return null; }
+			}
 			throw new MissingMethodException(function);
 		}
 
-		static string Get(int instance, string property)
+		/// <summary>Property values are kept per instance number.</summary>
+		static string Key(int instance, string property) { return instance + "_" + property; }
+
+		static object Value(int instance, string property)
 		{
-			lock (Values) return WebUtility.HtmlEncode(Values.TryGetValue(instance + "_" + property, out object value) ? value as string : null);
+			lock (Values) return Values.TryGetValue(Key(instance, property), out object value) ? value : null;
 		}
 
 		/// <summary>Has the .NET side call writer.Write(text) through one _MethodMatch_ request.</summary>
