@@ -223,8 +223,8 @@ public unsafe class RequestTests
 				foreach (string extension in new[] { ".apl", ".dws" })
 					Assert.Equal(1, doc.SelectNodes("/configuration/" + compilers + "/compiler[@language='telsalin' and @extension='" + extension + "']").Count);
 			Assert.Equal(4, doc.SelectNodes("//compiler").Count);
-			Assert.Equal("true", doc.SelectSingleNode("//compilation/@debug").Value);
-			Assert.Equal("SYSTEM", doc.SelectSingleNode("/configuration/system.web/processModel/@userName").Value);
+			Assert.Null(doc.SelectSingleNode("//compilation/@debug"));
+			Assert.Null(doc.SelectSingleNode("//processModel"));
 			Environment.SetEnvironmentVariable("windir", null);
 			Assert.Equal(0, Module1.AddAPLSupport(null));
 		}

@@ -739,7 +739,7 @@ internal partial class Module1 {
 			fis=GetInstalledConfigFiles(is64bit);
 
 			for(i=0 ; i < fis.Length ; i++)
-				AddSupportToConfigFile(fis[i].FullName,1);
+				AddSupportToConfigFile(fis[i].FullName,0);
 		}
 		catch(Exception)
 		{return 0;}
