@@ -61,6 +61,9 @@ namespace Telsalin
 
 		static void Run(ThreadMap* map, string function, int instance, object args)
 		{
+			// One call at a time on a map: the next waits until this one has had its acknowledgement,
+			// so that it can't take that acknowledgement and free its result before it is read.
+			lock (Read(map->ClientDone))
 			try
 			{
 				void* result = Save(Execute(map, function, instance, args));
