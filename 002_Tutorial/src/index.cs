@@ -76,7 +76,7 @@ namespace Tutorial
 
                 // The getter asks for a string result. A non-string reply throws
                 // InvalidCastException, while null passes through unchanged.
-                return (string)(string)tutorial_index.Call("get_Directory","Directory",__donotuse__ToDyalog,null,typeof(string));
+                return (string)tutorial_index.Call("get_Directory","Directory",__donotuse__ToDyalog,null,typeof(string));
                 
 
             }
@@ -91,7 +91,7 @@ namespace Tutorial
         public string ExplanationFile {
             get {
 
-                return (string)(string)tutorial_index.Call("get_ExplanationFile","ExplanationFile",__donotuse__ToDyalog,null,typeof(string));
+                return (string)tutorial_index.Call("get_ExplanationFile","ExplanationFile",__donotuse__ToDyalog,null,typeof(string));
                 
 
             }
@@ -106,7 +106,7 @@ namespace Tutorial
         public string PageBack {
             get {
 
-                return (string)(string)tutorial_index.Call("get_PageBack","PageBack",__donotuse__ToDyalog,null,typeof(string));
+                return (string)tutorial_index.Call("get_PageBack","PageBack",__donotuse__ToDyalog,null,typeof(string));
                 
 
             }
@@ -121,7 +121,7 @@ namespace Tutorial
         public string PageFile {
             get {
 
-                return (string)(string)tutorial_index.Call("get_PageFile","PageFile",__donotuse__ToDyalog,null,typeof(string));
+                return (string)tutorial_index.Call("get_PageFile","PageFile",__donotuse__ToDyalog,null,typeof(string));
                 
 
             }
@@ -136,7 +136,7 @@ namespace Tutorial
         public string bgcolor {
             get {
 
-                return (string)(string)tutorial_index.Call("get_bgcolor","bgcolor",__donotuse__ToDyalog,null,typeof(string));
+                return (string)tutorial_index.Call("get_bgcolor","bgcolor",__donotuse__ToDyalog,null,typeof(string));
                 
 
             }
