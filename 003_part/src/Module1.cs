@@ -40,7 +40,7 @@ internal partial class Module1 {
 
 	unsafe internal static char* gstrrchr(char* s1, char ch)
 	{
-		return FindLastChar(s1,ch);
+		return wcsrchr(s1,ch);
 	}
 
 	unsafe internal static uint gstrspn(char* s1, char* s2)
@@ -306,7 +306,7 @@ internal partial class Module1 {
 
 	unsafe internal static char* gstrerror(int errnum)
 	{
-		return (char*)werror(errnum);
+		return (char*)_wcserror(errnum);
 	}                                  
 
 	internal static void dummy()

@@ -17,7 +17,7 @@ internal unsafe partial class Module1
 		return false;
 	}
 
-	static char* FindLastChar(char* s, char c)
+	static char* wcsrchr(char* s, char c)
 	{
 		char* hit = null;
 		do if (*s == c) hit = s; while (0 != *s++);
@@ -166,8 +166,8 @@ internal unsafe partial class Module1
 	[DllImport("libc")]
 	static extern IntPtr strerror(int errnum);
 
-	/// <summary>_wcserror: the system's message for errnum, in a buffer that the thread's next call reuses.</summary>
-	static char* werror(int errnum)
+	/// <summary>The system's message for errnum, in a buffer that the thread's next call reuses.</summary>
+	static char* _wcserror(int errnum)
 	{
 		Marshal.FreeHGlobal(errorText);
 		errorText = Marshal.StringToHGlobalUni(Marshal.PtrToStringAnsi(strerror(errnum)));
