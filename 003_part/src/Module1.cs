@@ -89,7 +89,7 @@ internal partial class Module1 {
 		*cp = 0;
 		// Returns the number of units written, terminator included. For example, copying "ab"
 		// gives 3.
-		return (uint)((int)(cp-dst)+1);
+		return (uint)(cp-dst+1);
 	}
 
 	unsafe internal static uint astrcat(uint* dst, uint* src)
@@ -105,7 +105,7 @@ internal partial class Module1 {
 		while ((c = *cp++ = *s++) != 0);
 		// cp ends one past the copied terminator, so the result is the combined length plus one.
 		// For example, "ab" + "c" gives 4.
-		return (uint)((int)(cp-dst));
+		return (uint)(cp-dst);
 	}
 
 	unsafe internal static char* gstrcat(char* s1, char* s2)
@@ -116,7 +116,7 @@ internal partial class Module1 {
 		*s=c;
 		// The terminator of s2 is copied as well. When s2 is empty, only that terminator is
 		// written.
-		if(0!=c) do { s=(++s); s2=(++s2); c=*s2; *s=c;} while(0!=c);
+		if(0!=c) do { ++s; ++s2; c=*s2; *s=c;} while(0!=c);
 		return s1;
 	}
 
@@ -250,12 +250,12 @@ internal partial class Module1 {
 
 	unsafe internal static char* gitoa(int value, char* str, int radix)
 	{
-		return (char*) _itow(value, str, radix);
+		return _itow(value, str, radix);
 	}
 
 	unsafe internal static char* gltoa(int value, char* str, int radix)
 	{
-		return (char*) _ltow(value, str, radix);
+		return _ltow(value, str, radix);
 	}
 
 	unsafe internal static double gstrtod(char* cp, char** ep)
@@ -267,12 +267,12 @@ internal partial class Module1 {
 
 	unsafe internal static uint gstrtoul(char* cp, char** ep, int _base)
 	{
-		return (uint) wcstoul(cp,ep,_base);
+		return wcstoul(cp,ep,_base);
 	}
 
 	unsafe internal static int gstrtol(char *cp, char **ep, int _base)
 	{
-		return (int) wcstol(cp,ep,_base);
+		return wcstol(cp,ep,_base);
 	}
 
 	unsafe internal static ulong gstrtoumax(char* cp, char** ep, int _base)
@@ -288,7 +288,7 @@ internal partial class Module1 {
 
 		// Allocates 2 bytes per character plus 4, which covers the terminator and 2 spare bytes.
 		// For example, "ab" gets 8 bytes. The result is null if malloc fails.
-		char* r = (char*) malloc((uint)(((int)(s2-s)<<1)+4));
+		char* r = (char*) malloc((uint)(((s2-s)<<1)+4));
 
 		if (null != r) 
 		{
@@ -306,7 +306,7 @@ internal partial class Module1 {
 
 	unsafe internal static char* gstrerror(int errnum)
 	{
-		return (char*)_wcserror(errnum);
+		return _wcserror(errnum);
 	}                                  
 
 	internal static void dummy()
