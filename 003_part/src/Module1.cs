@@ -495,10 +495,9 @@ internal partial class Module1 {
 	{
 		void* pRsltHandle;
 		Object objTmp = GetSavedObject(handle);
-		Type 	 tpeTmp = typeof(IEnumerable);
 		pRsltHandle = (void*)0;
 		// An object that is not IEnumerable gives a zero handle rather than an error.
-		if(tpeTmp.IsInstanceOfType(objTmp)){
+		if(typeof(IEnumerable).IsInstanceOfType(objTmp)){
 			pRsltHandle = SaveObject(((IEnumerable)objTmp).GetEnumerator());
 		}
 		return pRsltHandle;
@@ -507,15 +506,13 @@ internal partial class Module1 {
 	unsafe internal static int _EnumeratorGetNext(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* lp)
 	{
 		int more;
-		Object obj;
 		IEnumerator myEnumerator = (IEnumerator) GetSavedObject(handle);
 		// Current is read only after MoveNext returns true. A return of 0 leaves *lp unchanged.
 		more = myEnumerator.MoveNext() ? 1 : 0 ;
 
 		if (0!=more)
 		{
-			obj   = myEnumerator.Current;
-			*lp   = ObjectToPock(sdyalog,obj);
+			*lp   = ObjectToPock(sdyalog,myEnumerator.Current);
 		}
 
 		return more ;
@@ -523,7 +520,6 @@ internal partial class Module1 {
 
 	unsafe internal static int 	_EnumeratorGetAll(sTelsalinInterfaces* sdyalog, void* handle, LOCALP* lp)
 	{
-		Object obj ;
 		ArrayList al;
 		IEnumerator myEnumerator = (IEnumerator) GetSavedObject(handle);
 
@@ -532,8 +528,7 @@ internal partial class Module1 {
 		try{
 			while(myEnumerator.MoveNext())
 			{
-				obj = myEnumerator.Current;
-				al.Add(obj);
+				al.Add(myEnumerator.Current);
 			}
 		}
 		catch(Exception e)
